@@ -40,7 +40,7 @@ public static class Host
     public static int PopulateStage(int stageOrder)
     {
         SceneCatalog.currentSceneDef = new SceneDef { stageOrder = stageOrder };
-        SceneDirector.onPostPopulateSceneServer(null);
+        SceneDirector.onPostPopulateSceneServer?.Invoke(null);
         return DirectorCore.instance.spawned.Count;
     }
 
