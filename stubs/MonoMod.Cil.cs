@@ -53,8 +53,8 @@ namespace MonoMod.Cil
         public void Emit(OpCode opCode, object operand = null)
         {
             var code = new CodeInstruction(emitOpCodes[opCode.Value], operand is ILLabel label ? label.label : operand);
-            if (operand is int index && code.opcode.OperandType == ReflectionEmit.OperandType.InlineVar)
-                code.operand = (short)index;
+            if (operand is int argument && code.opcode.OperandType == ReflectionEmit.OperandType.InlineVar)
+                code.operand = (short)argument;
             Insert(code);
         }
 
