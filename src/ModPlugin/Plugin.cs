@@ -246,7 +246,7 @@ namespace CertainHallowedConcepts
             if (!NetworkServer.active)
                 return;
 
-            if (!(bool)itemToDrop)
+            if (!itemToDrop)
                 return;
 
             if (!controller || !controller.shamanPickupCreator)
@@ -325,7 +325,7 @@ namespace CertainHallowedConcepts
                     placementMode = DirectorPlacementRule.PlacementMode.Random
                 }, rng);
 
-                spawnedWake = (bool)DirectorCore.instance.TrySpawnObject(directorSpawnRequest);
+                spawnedWake = DirectorCore.instance.TrySpawnObject(directorSpawnRequest);
                 if (spawnedWake)
                 {
                     DLC4ProgressionController.instance.hasWakeSpawned = spawnedWake;
