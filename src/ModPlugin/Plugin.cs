@@ -256,8 +256,8 @@ namespace CertainHallowedConcepts
                 return;
 
             var transform = controller.shamanPickupCreator.transform;
-            var value = Vector3.up * controller.shamanPickupCreator.pickupVelocityY + base.transform.forward * controller.shamanPickupCreator.pickupVelocityZ;
-            PickupDropletController.CreatePickupDroplet(new UniquePickup(PickupCatalog.FindPickupIndex(itemToDrop.itemIndex)), transform.position, value, false);
+            var velocity = Vector3.up * controller.shamanPickupCreator.pickupVelocityY + base.transform.forward * controller.shamanPickupCreator.pickupVelocityZ;
+            PickupDropletController.CreatePickupDroplet(new UniquePickup(PickupCatalog.FindPickupIndex(itemToDrop.itemIndex)), transform.position, velocity, false);
         }
     }
 
